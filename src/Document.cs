@@ -547,7 +547,7 @@ namespace OnBaseConnectorCore
 				else
 				{
 					SetupProgress(Properties.Resources.ProgressSaving,0, 100 );
-					resultId = OnBaseAPI.OnBase.Instance.ArchiveDocument(
+					resultId = OnBase.Instance.ArchiveDocument(
 													docId: model.ConflictModel.TargetDocument?.ID,
 													docType: model.DocumentType,
 													fileType: model.FileType,

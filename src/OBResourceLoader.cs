@@ -13,6 +13,7 @@ namespace OnBaseConnectorCore
 {
 	public partial class OBResourceLoader: IResourceLoader
 	{
+		public static MenuItemDefinition[] menuDefinitions;
 
 		/// <summary>
 		/// With embedded connectors, a second save item is inserted at index 3, after the three
