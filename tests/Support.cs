@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using DmsNetCommon;
 using OnBaseConnectorCore;
@@ -58,6 +59,22 @@ namespace OnBaseConnectorCore.Tests
 		{
 			Console.SetIn(new StringReader(string.Join(Environment.NewLine, lines) + Environment.NewLine));
 			Console.SetOut(Output = new StringWriter());
+		}
+
+		/// <summary>Logs in as EnsureOnBase does, picking nothing.</summary>
+		public void Connect()
+		{
+			Answer("");
+			string[] ids;
+			Connector.DocSelectFiles(DMSConnector.SelectType.SELECT_DEFAULT, 0, out ids);
+			Assert.True(OnBase.IsConnected);
+		}
+
+		/// <summary>The 40 bytes that the server's client hands over: document, revision, ticks, session.</summary>
+		public static byte[] HandOver(long docId, long revisionId)
+		{
+			return BitConverter.GetBytes(docId).Concat(BitConverter.GetBytes(revisionId))
+				.Concat(BitConverter.GetBytes(DateTime.Now.Ticks)).Concat(Guid.NewGuid().ToByteArray()).ToArray();
 		}
 
 		/// <summary>Picks a document as the host does, and gives the connector's instance.</summary>
