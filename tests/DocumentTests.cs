@@ -72,13 +72,20 @@ namespace OnBaseConnectorCore.Tests
 			Assert.Equal(2, Session.PageCount(Path.Combine(session.Repository, "Demo", "2_0_1.pdf")));
 		}
 
+		/// <summary>Opens the contract and answers the save dialog with an action and a comment.</summary>
+		private Document PrepareSave(OpenMode mode, string action, string comment)
+		{
+			var doc = session.Select(1);
+			doc.Open(mode);
+			session.Answer(action, comment);
+			Assert.True(doc.PrepareSave(IntPtr.Zero, ""));
+			return doc;
+		}
+
 		[Fact]
 		public void SaveStoresTheActionChosenInTheDialog()
 		{
-			var doc = session.Select(1);
-			doc.Open(OpenMode.OPEN_READWRITE);
-			session.Answer("Modify_Latest_Rendition", "typo");
-			Assert.True(doc.PrepareSave(IntPtr.Zero, ""));
+			var doc = PrepareSave(OpenMode.OPEN_READWRITE, "Modify_Latest_Rendition", "typo");
 			Assert.NotNull(doc.Save(Session.MakePdf(4)));
 			Assert.Equal(2, session.Stored(1).Revisions.Count);
 			Assert.Equal(4, Session.PageCount(Path.Combine(session.Repository, "Demo", "1_1_1.pdf")));
@@ -87,10 +94,7 @@ namespace OnBaseConnectorCore.Tests
 		[Fact]
 		public void DocumentOpenedReadOnlyMayNotSaveOverItself()
 		{
-			var doc = session.Select(1);
-			doc.Open(OpenMode.OPEN_READONLY);
-			session.Answer("Create_Next_Version", "");
-			Assert.True(doc.PrepareSave(IntPtr.Zero, ""));
+			var doc = PrepareSave(OpenMode.OPEN_READONLY, "Create_Next_Version", "");
 			Assert.Null(doc.Save(doc.LocalFileName));
 			Assert.Equal(ConnectorOperationResultID.NoSaveReadOnly, Connector.OperationResult.ID);
 			Assert.Equal(2, session.Stored(1).Revisions.Count);
@@ -99,10 +103,7 @@ namespace OnBaseConnectorCore.Tests
 		[Fact]
 		public void AppendVersionStoresTheMergedPagesAsTheNextVersion()
 		{
-			var doc = session.Select(1);
-			doc.Open(OpenMode.OPEN_READWRITE);
-			session.Answer("Append_Version", "");
-			Assert.True(doc.PrepareSave(IntPtr.Zero, ""));
+			var doc = PrepareSave(OpenMode.OPEN_READWRITE, "Append_Version", "");
 			Assert.Equal(2, doc.Save(Session.MakePdf(2)).OpenedRevisionID);
 			Assert.Equal(3, Session.PageCount(Path.Combine(session.Repository, "Demo", "1_2_1.pdf")));
 		}

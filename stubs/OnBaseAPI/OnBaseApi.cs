@@ -118,7 +118,12 @@ namespace OnBaseAPI
 		/// <summary>The file type of the name's extension, case ignored; null when none.</summary>
 		public FileType FileTypeByFileName(string fileName)
 		{
-			return FileTypes.Find(type => string.Equals(type.Extension, Path.GetExtension(fileName), StringComparison.OrdinalIgnoreCase));
+			return ByExtension(FileTypes, fileName);
+		}
+
+		private static FileType ByExtension(FileTypeList fileTypes, string fileName)
+		{
+			return fileTypes.Find(type => string.Equals(type.Extension, Path.GetExtension(fileName), StringComparison.OrdinalIgnoreCase));
 		}
 
 		/// <summary>Locks a free document for the user: checked out for a revisable type, locked
@@ -322,7 +327,7 @@ namespace OnBaseAPI
 					return null;
 				}
 			}
-			model.FileType = FileTypeByFileName(fileName) ?? repository.FileTypes.Find(model.DocumentType.DefaultFileTypeID);
+			model.FileType = ByExtension(repository.FileTypes, fileName) ?? repository.FileTypes.Find(model.DocumentType.DefaultFileTypeID);
 			return model;
 		}
 
@@ -334,9 +339,10 @@ namespace OnBaseAPI
 			{
 				Console.Out.WriteLine("Keyword " + keyword.Name + ": " + keyword.Value);
 			}
+			var fileTypes = FileTypes;
 			foreach (var revision in doc.Revisions)
 			{
-				Console.Out.WriteLine("Revision " + revision.rvID + ": " + string.Join(", ", revision.Renditions.Select(r => FileTypes.Find(r.FileTypeID).Name)));
+				Console.Out.WriteLine("Revision " + revision.rvID + ": " + string.Join(", ", revision.Renditions.Select(r => fileTypes.Find(r.FileTypeID).Name)));
 			}
 			Console.Out.WriteLine("Opened revision: " + model.OpenedRevisionID);
 		}
