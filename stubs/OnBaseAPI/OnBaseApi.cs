@@ -353,20 +353,16 @@ namespace OnBaseAPI
 		}
 	}
 
-	/// <summary>Stand-in for the client's renderer: it checks no licence and renders nothing.</summary>
+	/// <summary>Stand-in for the client's renderer: no licence for it can be had here, so it always refuses to render.</summary>
 	public class OnBasePreviewGenerator
 	{
 		public void Init()
 		{
 		}
 
-		/// <summary>Gives the PDF's page count.</summary>
 		public void GenerateImage(string sourceFile, int page, out int nPages)
 		{
-			using (var pdf = PdfSharp.Pdf.IO.PdfReader.Open(sourceFile, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
-			{
-				nPages = pdf.PageCount;
-			}
+			throw new InvalidOperationException("The preview renderer has no licence here.");
 		}
 	}
 
