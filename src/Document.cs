@@ -208,9 +208,12 @@ namespace OnBaseConnectorCore
 		}
 
 
+		/// <summary>
+		/// -1 while no repository document is bound (Bind0's lookup found none).
+		/// </summary>
 		public long OnBaseId
 		{
-			get { return onBaseDoc.ID; }
+			get { return onBaseDoc == null ? -1 : onBaseDoc.ID; }
 		}
 
 		public string Title
@@ -294,7 +297,7 @@ namespace OnBaseConnectorCore
 			}
 			catch
 			{
-
+				Connector.OperationResult = new COR_GeneralError(ConnectorOperationResultID.OpenFailed);
 			}
 
 		}
@@ -517,7 +520,7 @@ namespace OnBaseConnectorCore
 			}
 			catch
 			{
-
+				Connector.OperationResult = new COR_GeneralError(ConnectorOperationResultID.UpdateFailed);
 			}
 		}
 
@@ -813,7 +816,7 @@ namespace OnBaseConnectorCore
 			}
 			catch
 			{
-
+				Connector.OperationResult = new ConnectorOperationResult(ConnectorOperationResultID.CreateFailed);
 			}
 		}
 

@@ -10,8 +10,9 @@ namespace OnBaseConnectorCore
 	{
 
 		/// <summary>
-		/// Writes the merge into destionationFile. Returns 1 when it cannot be opened and -2 when
-		/// the helper cannot be created. Callers treat any non-zero value as failure.
+		/// Writes the merge into destionationFile. Returns 1 when it cannot be opened, 2 when the
+		/// merge fails and -2 when the helper cannot be created. Callers treat any non-zero value
+		/// as failure.
 		/// </summary>
 		public int Append(string sourceFile, string destionationFile)
 		{
@@ -40,6 +41,7 @@ namespace OnBaseConnectorCore
 			}
 			catch
 			{
+				return 2;	// merge failed
 			}
 			finally
 			{

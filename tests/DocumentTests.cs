@@ -104,6 +104,12 @@ namespace OnBaseConnectorCore.Tests
 		public void AppendVersionStoresTheMergedPagesAsTheNextVersion()
 		{
 			var doc = PrepareSave(OpenMode.OPEN_READWRITE, "Append_Version", "");
+			var broken = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
+			File.WriteAllText(broken, "no pdf");
+			Assert.Null(doc.Save(broken));
+			Assert.Equal(ConnectorOperationResultID.AppendFailed, Connector.OperationResult.ID);
+			Assert.Equal(2, session.Stored(1).Revisions.Count);
+
 			Assert.Equal(2, doc.Save(Session.MakePdf(2)).OpenedRevisionID);
 			Assert.Equal(3, Session.PageCount(Path.Combine(session.Repository, "Demo", "1_2_1.pdf")));
 		}

@@ -28,6 +28,15 @@ namespace OnBaseConnectorCore.Tests
 			DateTime written;
 			Assert.False(session.Connector.registrySettings.CheckUnityDoc(Path.GetFileName(file), out info, out written));
 			Assert.Null(session.Connector.FileIsFromDms(file));
+
+			// A document the repository doesn't know is tracked unchecked-out and blocks no later open.
+			session.Connector.registrySettings.AddUnityDoc(Path.GetFileName(file), Session.HandOver(99, 0));
+			var unknown = session.Connector.FileIsFromDms(file);
+			Assert.Equal("???", session.Connector.DocGetTitle(unknown));
+			Assert.False(session.Connector.GetDocumentByUniqId(unknown).IsCheckedOut);
+			var memo = session.Select(2);
+			memo.Open(OpenMode.OPEN_READWRITE);
+			Assert.True(memo.IsCheckedOut);
 		}
 
 		[Fact]
