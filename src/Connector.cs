@@ -161,11 +161,13 @@ namespace OnBaseConnectorCore
 			get
 			{
 				var logsRegKey = @"Software\Kofax\PDF\Logs";
-				var regKey = Registry.CurrentUser.OpenSubKey(logsRegKey, writable: false);
-				// Returns an empty string when the key is missing, but null when the key exists
-				// without the value.
-				if (regKey == null) return "";
-				return regKey.GetValue("OnBaseConnector") as string;
+				using (var regKey = Registry.CurrentUser.OpenSubKey(logsRegKey, writable: false))
+				{
+					// Returns an empty string when the key is missing, but null when the key exists
+					// without the value.
+					if (regKey == null) return "";
+					return regKey.GetValue("OnBaseConnector") as string;
+				}
 			}
 		}
 

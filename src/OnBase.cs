@@ -75,6 +75,7 @@ namespace OnBaseConnectorCore
 				loggedIn = Instance.Connect(loginModel);
 			}
 			Connector.Log.TraceEvent(TraceEventType.Information, LogId, "Logged in");
+			Instance.Disconnected -= Instance_Disconnected;
 			Instance.Disconnected += Instance_Disconnected;
 			Instance.GetConfigInfo();
 			Connector.Log.TraceEvent(TraceEventType.Information, LogId, "Instance.GetConfigInfo() called");
