@@ -989,7 +989,7 @@ namespace OnBaseConnectorCore
 
 	}
 
-	public static class EXX
+	public static class EnumExtensions
 	{
 		/// <summary>
 		/// Returns the DescriptionAttribute text of an enum member, or the member name when it has
