@@ -10,11 +10,11 @@ namespace OnBaseConnectorCore
 	{
 
 		/// <summary>
-		/// Writes the merge into destionationFile. Returns 1 when it cannot be opened, 2 when the
+		/// Writes the merge into destinationFile. Returns 1 when it cannot be opened, 2 when the
 		/// merge fails and -2 when the helper cannot be created. Callers treat any non-zero value
 		/// as failure.
 		/// </summary>
-		public int Append(string sourceFile, string destionationFile)
+		public int Append(string sourceFile, string destinationFile)
 		{
 			try
 			{
@@ -31,13 +31,13 @@ namespace OnBaseConnectorCore
 				app.InitPDFAttach("");
 				int theID = -1;
 
-				app.DoOpenFile(destionationFile, ref theID, "");
+				app.DoOpenFile(destinationFile, ref theID, "");
 				if (theID<0)
 				{
-					return 1;   	// not openenable
+					return 1;   	// not openable
 				}
 				app.DoMerge(theID, sourceFile, "", "", "", "", "", false);
-				app.DoCloseFile(destionationFile, theID, 0);
+				app.DoCloseFile(destinationFile, theID, 0);
 			}
 			catch
 			{
@@ -50,7 +50,7 @@ namespace OnBaseConnectorCore
 			}
 			return 0;
 			}
-			catch(Exception e)
+			catch
 			{
 				return -2;   // helper component not available
 			}
