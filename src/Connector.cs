@@ -254,8 +254,6 @@ namespace OnBaseConnectorCore
 		/// </summary>
 		public static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
 		{
-			var AssemblyFullName = args.Name; 
-
 			return null;
 		}
 		
@@ -786,7 +784,7 @@ namespace OnBaseConnectorCore
 		private byte[] ReadPipe(NamedPipeClientStream client, out long documentId, out long revisionId, out long renditionId, out Guid sessionId)
 		{
 			byte[] message = new byte[40];
-			int bytesReceived = client.Read(message, 0, 40);
+			client.Read(message, 0, 40);
 			documentId = BitConverter.ToInt64(message, 0);
 			revisionId = BitConverter.ToInt64(message, 8);
 			renditionId = BitConverter.ToInt64(message, 16);

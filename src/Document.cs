@@ -116,7 +116,6 @@ namespace OnBaseConnectorCore
 
 			var docId = BitConverter.ToInt64(pipeContent, 0);
 			var revId = BitConverter.ToInt64(pipeContent, 8);
-			var uploadTicks = BitConverter.ToInt64(pipeContent, 16);
 			var b = new byte[16];
 			Array.Copy(pipeContent, 24, b, 0, 16);
 			Guid guid = new Guid(b);
